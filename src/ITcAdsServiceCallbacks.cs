@@ -5,9 +5,8 @@ namespace TwinCAT.Ads.Wcf
 {
     /// <summary>
     /// Callback contract of the duplex service. Every operation is one-way, so the service never waits for the
-    /// client. AdsErrorException is a known type so that the exception of AdsNotificationError crosses the wire.
+    /// client.
     /// </summary>
-    [ServiceKnownType(typeof(AdsErrorException))]
     internal interface ITcAdsServiceCallbacks
     {
         [OperationContract(IsOneWay = true)]

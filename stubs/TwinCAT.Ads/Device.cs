@@ -58,6 +58,8 @@ namespace TwinCAT.Ads
         /// <summary>
         /// Loads a new program on the device at netId and port: its symbol version changes, which its clients are told
         /// with AdsSymbolVersionChanged, and each notification registered by name becomes invalid with AdsNotificationError.
+        /// Its exception is a System.Exception: under Mono's WCF no subtype of it crosses the wire (known types of
+        /// synchronous operations are not applied).
         /// </summary>
         public static void LoadProgram(string netId, int port)
         {
@@ -74,8 +76,8 @@ namespace TwinCAT.Ads
             }
             foreach (Notification n in invalid)
             {
-                n.Client.OnAdsNotificationError(new AdsNotificationErrorEventArgs(new AdsErrorException(
-                    "Notification handle " + n.Handle + " is invalid: a new program was loaded", AdsErrorCode.DeviceNotifyHandleInvalid)));
+                n.Client.OnAdsNotificationError(new AdsNotificationErrorEventArgs(new Exception(
+                    "Notification handle " + n.Handle + " is invalid (" + AdsErrorCode.DeviceNotifyHandleInvalid + "): a new program was loaded")));
             }
         }
 

@@ -1,7 +1,6 @@
 // Stand-in for the TwinCAT.Ads library: the events of TcAdsClient and the exceptions of ADS.
 using System;
 using System.IO;
-using System.Runtime.Serialization;
 
 namespace TwinCAT.Ads
 {
@@ -51,20 +50,14 @@ namespace TwinCAT.Ads
         public AmsRouterState State { get; private set; }
     }
 
-    [Serializable]
     public class AdsException : Exception
     {
         public AdsException(string message) : base(message)
         {
         }
-
-        protected AdsException(SerializationInfo info, StreamingContext context) : base(info, context)
-        {
-        }
     }
 
     /// <summary>An error code returned by the device.</summary>
-    [Serializable]
     public class AdsErrorException : AdsException
     {
         public AdsErrorException(string message, AdsErrorCode errorCode) : base(message)
@@ -72,17 +65,6 @@ namespace TwinCAT.Ads
             ErrorCode = errorCode;
         }
 
-        protected AdsErrorException(SerializationInfo info, StreamingContext context) : base(info, context)
-        {
-            ErrorCode = (AdsErrorCode)info.GetInt32("ErrorCode");
-        }
-
         public AdsErrorCode ErrorCode { get; private set; }
-
-        public override void GetObjectData(SerializationInfo info, StreamingContext context)
-        {
-            base.GetObjectData(info, context);
-            info.AddValue("ErrorCode", (int)ErrorCode);
-        }
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for the TwinCAT.Ads library: the device's state, its name and version, and the stream that carries ADS data.
 using System.IO;
-using System.Runtime.Serialization;
 
 namespace TwinCAT.Ads
 {
@@ -16,14 +15,10 @@ namespace TwinCAT.Ads
         public AdsVersion Version { get; set; }
     }
 
-    [DataContract]
     public class AdsVersion
     {
-        [DataMember]
         public int Version { get; set; }
-        [DataMember]
         public int Revision { get; set; }
-        [DataMember]
         public int Build { get; set; }
     }
 
