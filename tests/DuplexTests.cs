@@ -1,7 +1,8 @@
 using System;
-using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
+using System.Threading;
 using TwinCAT.Ads.Wcf.ErrorFaults;
 using Xunit;
 
@@ -23,7 +24,24 @@ namespace TwinCAT.Ads.Wcf.Tests
             this.fixture = fixture;
             factory = new DuplexChannelFactory<ITcAdsServiceDuplex>(new InstanceContext(callbacks),
                 new NetTcpBinding(SecurityMode.None), HostFixture.DuplexAddress);
-            duplex = factory.CreateChannel();
+            duplex = Open(factory);
+        }
+
+        /// <summary>Mono's net.tcp listener now and then loses a connection that comes while it waits for the next one:
+        /// an open that stalls is left to the factory, which aborts it, and another one is made.</summary>
+        private static ITcAdsServiceDuplex Open(DuplexChannelFactory<ITcAdsServiceDuplex> factory)
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                ITcAdsServiceDuplex channel = factory.CreateChannel();
+                IAsyncResult opening = ((ICommunicationObject)channel).BeginOpen(null, null);
+                if (opening.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(5)))
+                {
+                    ((ICommunicationObject)channel).EndOpen(opening);
+                    return channel;
+                }
+                Assert.True(attempt < 3, "The duplex endpoint does not answer");
+            }
         }
 
         public void Dispose()
@@ -114,9 +132,8 @@ namespace TwinCAT.Ads.Wcf.Tests
         {
             duplex.SubscribeAmsRouterNotificationEvent(LocalNetId, 906);
             Device.SetRouterState(AmsRouterState.Stop);
-            Device.SetRouterState(AmsRouterState.Start);
-
             Assert.Equal(AmsRouterState.Stop, callbacks.Next("AmsRouterNotification")[2]);
+            Device.SetRouterState(AmsRouterState.Start);
             Assert.Equal(AmsRouterState.Start, callbacks.Next("AmsRouterNotification")[2]);
         }
 
@@ -145,31 +162,51 @@ namespace TwinCAT.Ads.Wcf.Tests
         [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
         private sealed class Callbacks : ITcAdsServiceCallbacks
         {
-            private readonly BlockingCollection<Tuple<string, object[]>> received = new BlockingCollection<Tuple<string, object[]>>();
+            private readonly List<Tuple<string, object[]>> received = new List<Tuple<string, object[]>>();
 
-            /// <summary>The arguments of the next callback of that name, or null when none comes within the seconds.</summary>
+            /// <summary>The arguments of the next callback of that name, or null when none comes within the seconds.
+            /// Callbacks of other names are kept: the device raises its events on several threads.</summary>
             public object[] Next(string name, int seconds = 10)
             {
-                Tuple<string, object[]> callback;
-                while (received.TryTake(out callback, TimeSpan.FromSeconds(seconds)))
+                DateTime deadline = DateTime.UtcNow.AddSeconds(seconds);
+                lock (received)
                 {
-                    if (callback.Item1 == name)
+                    for (;;)
                     {
-                        return callback.Item2;
+                        Tuple<string, object[]> callback = received.Find(c => c.Item1 == name);
+                        if (callback != null)
+                        {
+                            received.Remove(callback);
+                            return callback.Item2;
+                        }
+                        TimeSpan left = deadline - DateTime.UtcNow;
+                        if (left <= TimeSpan.Zero || !Monitor.Wait(received, left))
+                        {
+                            break;
+                        }
                     }
                 }
                 Assert.True(seconds < 10, name + " did not come");
                 return null;
             }
 
-            public void HeartBeat() { received.Add(Tuple.Create("HeartBeat", new object[0])); }
-            public void AmsRouterNotification(string netId, int port, AmsRouterState state) { received.Add(Tuple.Create("AmsRouterNotification", new object[] { netId, port, state })); }
-            public void AdsSymbolVersionChanged(string netId, int port) { received.Add(Tuple.Create("AdsSymbolVersionChanged", new object[] { netId, port })); }
-            public void AdsStateChanged(string netId, int port, StateInfo stateInfo) { received.Add(Tuple.Create("AdsStateChanged", new object[] { netId, port, stateInfo })); }
-            public void AdsNotificationError(string netId, int port, Exception exception) { received.Add(Tuple.Create("AdsNotificationError", new object[] { netId, port, exception })); }
+            private void Add(string name, params object[] args)
+            {
+                lock (received)
+                {
+                    received.Add(Tuple.Create(name, args));
+                    Monitor.PulseAll(received);
+                }
+            }
+
+            public void HeartBeat() { Add("HeartBeat"); }
+            public void AmsRouterNotification(string netId, int port, AmsRouterState state) { Add("AmsRouterNotification", netId, port, state); }
+            public void AdsSymbolVersionChanged(string netId, int port) { Add("AdsSymbolVersionChanged", netId, port); }
+            public void AdsStateChanged(string netId, int port, StateInfo stateInfo) { Add("AdsStateChanged", netId, port, stateInfo); }
+            public void AdsNotificationError(string netId, int port, Exception exception) { Add("AdsNotificationError", netId, port, exception); }
             public void AdsNotification(string netId, int port, byte[] data, int length, int notificationHandle, int offset, long timeStamp, object userData)
             {
-                received.Add(Tuple.Create("AdsNotification", new object[] { netId, port, data, length, notificationHandle, offset, timeStamp, userData }));
+                Add("AdsNotification", netId, port, data, length, notificationHandle, offset, timeStamp, userData);
             }
         }
     }
