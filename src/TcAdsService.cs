@@ -145,8 +145,8 @@ namespace TwinCAT.Ads.Wcf
                 {
                     adsClient = new TcAdsClient();
                     adsClient.Synchronize = false;
-                    adsClient.Connect(netId, port);
                     adsClientCache.Add(adsClient);
+                    adsClient.Connect(netId, port);
                 }
 
                 adsClient.AdsNotification -= new AdsNotificationEventHandler(AdsNotification);
@@ -163,8 +163,8 @@ namespace TwinCAT.Ads.Wcf
                 {
                     adsClient = new TcAdsClient();
                     adsClient.Synchronize = false;
-                    adsClient.Connect(netId, port);
                     adsClientCache.Add(adsClient);
+                    adsClient.Connect(netId, port);
                 }
 
                 adsClient.AdsNotificationError -= new AdsNotificationErrorEventHandler(AdsNotificationError);
@@ -181,8 +181,8 @@ namespace TwinCAT.Ads.Wcf
                 {
                     adsClient = new TcAdsClient();
                     adsClient.Synchronize = false;
-                    adsClient.Connect(netId, port);
                     adsClientCache.Add(adsClient);
+                    adsClient.Connect(netId, port);
                 }
 
                 adsClient.AdsStateChanged -= new AdsStateChangedEventHandler(AdsStateChanged);
@@ -199,8 +199,8 @@ namespace TwinCAT.Ads.Wcf
                 {
                     adsClient = new TcAdsClient();
                     adsClient.Synchronize = false;
-                    adsClient.Connect(netId, port);
                     adsClientCache.Add(adsClient);
+                    adsClient.Connect(netId, port);
                 }
 
                 adsClient.AdsSymbolVersionChanged -= new EventHandler(AdsSymbolVersionChanged);
@@ -217,8 +217,8 @@ namespace TwinCAT.Ads.Wcf
                 {
                     adsClient = new TcAdsClient();
                     adsClient.Synchronize = false;
-                    adsClient.Connect(netId, port);
                     adsClientCache.Add(adsClient);
+                    adsClient.Connect(netId, port);
                 }
 
                 adsClient.AmsRouterNotification -= new AmsRouterNotificationEventHandler(AmsRouterNotification);
@@ -252,8 +252,8 @@ namespace TwinCAT.Ads.Wcf
                     // Just to be sure..
                     adsClient = new TcAdsClient();
                     adsClient.Synchronize = false;
-                    adsClient.Connect(netId, port);
                     adsClientCache.Add(adsClient);
+                    adsClient.Connect(netId, port);
                 }
 
                 notificationHandle = adsClient.AddDeviceNotification(variableName, new AdsStream(new byte[length]), transMode, cycleTime, maxDelay, userData);
@@ -282,8 +282,8 @@ namespace TwinCAT.Ads.Wcf
                     // Just to be sure..
                     adsClient = new TcAdsClient();
                     adsClient.Synchronize = false;
-                    adsClient.Connect(netId, port);
                     adsClientCache.Add(adsClient);
+                    adsClient.Connect(netId, port);
                 }
 
                 notificationHandle = adsClient.AddDeviceNotification(indexGroup, indexOffset, new AdsStream(new byte[length]), transMode, cycleTime, maxDelay, userData);         
@@ -311,8 +311,8 @@ namespace TwinCAT.Ads.Wcf
                     // Just to be sure..
                     adsClient = new TcAdsClient();
                     adsClient.Synchronize = false;
-                    adsClient.Connect(netId, port);
                     adsClientCache.Add(adsClient);
+                    adsClient.Connect(netId, port);
                 }
 
                 notificationHandle = adsClient.AddDeviceNotification(indexGroup, indexOffset, new AdsStream(new byte[length]), transMode, cycleTime, maxDelay, userData);               
@@ -332,10 +332,6 @@ namespace TwinCAT.Ads.Wcf
                 }
 
                 adsClient.DeleteDeviceNotification(notificationHandle);
-
-                // To save memory dispose the instance of the TcAdsClient  
-                adsClient.Dispose();
-                adsClientCache.Remove(adsClient);
             }
         }
 
@@ -398,15 +394,27 @@ namespace TwinCAT.Ads.Wcf
             }
 
             TcAdsClient adsClient = new TcAdsClient();
-            adsClient.Connect(netId, port);
-						
-			int variableHandle = adsClient.CreateVariableHandle(variableName);
-			byte[] readBuffer = new byte[length];
-			adsClient.Read(variableHandle, new AdsStream(readBuffer));
-			adsClient.DeleteVariableHandle(variableHandle);
-            adsClient.Dispose();
+            try
+            {
+                adsClient.Connect(netId, port);
 
-            return readBuffer;
+                int variableHandle = adsClient.CreateVariableHandle(variableName);
+                byte[] readBuffer = new byte[length];
+                try
+                {
+                    adsClient.Read(variableHandle, new AdsStream(readBuffer));
+                }
+                finally
+                {
+                    adsClient.DeleteVariableHandle(variableHandle);
+                }
+
+                return readBuffer;
+            }
+            finally
+            {
+                adsClient.Dispose();
+            }
         }
 
         public byte[] Read(string netId, int port, int indexGroup, int indexOffset, int length)
@@ -418,12 +426,18 @@ namespace TwinCAT.Ads.Wcf
             }
 
             TcAdsClient adsClient = new TcAdsClient();
-            adsClient.Connect(netId, port);
-            byte[] readBuffer = new byte[length];
-            adsClient.Read(indexGroup, indexOffset, new AdsStream(readBuffer));
-            adsClient.Dispose();
+            try
+            {
+                adsClient.Connect(netId, port);
+                byte[] readBuffer = new byte[length];
+                adsClient.Read(indexGroup, indexOffset, new AdsStream(readBuffer));
 
-            return readBuffer;
+                return readBuffer;
+            }
+            finally
+            {
+                adsClient.Dispose();
+            }
         }
 
         public byte[] Read(string netId, int port, long indexGroup, long indexOffset, int length)
@@ -435,46 +449,63 @@ namespace TwinCAT.Ads.Wcf
             }
 
             TcAdsClient adsClient = new TcAdsClient();
-            adsClient.Connect(netId, port);
-            byte[] readBuffer = new byte[length];
-            adsClient.Read(indexGroup, indexOffset, new AdsStream(readBuffer));
-            adsClient.Dispose();
+            try
+            {
+                adsClient.Connect(netId, port);
+                byte[] readBuffer = new byte[length];
+                adsClient.Read(indexGroup, indexOffset, new AdsStream(readBuffer));
 
-            return readBuffer;
+                return readBuffer;
+            }
+            finally
+            {
+                adsClient.Dispose();
+            }
         }
 
         public DeviceInfo ReadDeviceInfo(string netId, int port)
         {
             TcAdsClient adsClient = new TcAdsClient();
-            adsClient.Connect(netId, port);
+            try
+            {
+                adsClient.Connect(netId, port);
 
-            DeviceInfo deviceName = new DeviceInfo();
-            TwinCAT.Ads.DeviceInfo deviceInfo = adsClient.ReadDeviceInfo();
-            AdsVersion tcAdsVersion = new AdsVersion();
-            tcAdsVersion.Build = deviceInfo.Version.Build;
-            tcAdsVersion.Revision = deviceInfo.Version.Revision;
-            tcAdsVersion.Version = deviceInfo.Version.Version;
+                DeviceInfo deviceName = new DeviceInfo();
+                TwinCAT.Ads.DeviceInfo deviceInfo = adsClient.ReadDeviceInfo();
+                AdsVersion tcAdsVersion = new AdsVersion();
+                tcAdsVersion.Build = deviceInfo.Version.Build;
+                tcAdsVersion.Revision = deviceInfo.Version.Revision;
+                tcAdsVersion.Version = deviceInfo.Version.Version;
 
-            deviceName.Name = deviceInfo.Name;
-            deviceName.Version = tcAdsVersion;
-            adsClient.Dispose();
+                deviceName.Name = deviceInfo.Name;
+                deviceName.Version = tcAdsVersion;
 
-            return deviceName;
+                return deviceName;
+            }
+            finally
+            {
+                adsClient.Dispose();
+            }
         }
 
         public StateInfo ReadState(string netId, int port)
         {
             TcAdsClient adsClient = new TcAdsClient();
-            adsClient.Connect(netId, port);
+            try
+            {
+                adsClient.Connect(netId, port);
 
-            StateInfo stateInfo = new StateInfo();
-            TwinCAT.Ads.StateInfo tcAdsState = adsClient.ReadState();
-            stateInfo.AdsState = (AdsState)(int)tcAdsState.AdsState;
-            stateInfo.DeviceState = tcAdsState.DeviceState;
+                StateInfo stateInfo = new StateInfo();
+                TwinCAT.Ads.StateInfo tcAdsState = adsClient.ReadState();
+                stateInfo.AdsState = (AdsState)(int)tcAdsState.AdsState;
+                stateInfo.DeviceState = tcAdsState.DeviceState;
 
-            adsClient.Dispose();
-
-            return stateInfo;
+                return stateInfo;
+            }
+            finally
+            {
+                adsClient.Dispose();
+            }
         }
 
         public byte[] ReadWrite(string netId, int port, int indexGroup, int indexOffset, int rdLength, byte[] wrbuffer)
@@ -492,14 +523,19 @@ namespace TwinCAT.Ads.Wcf
             }
 
             TcAdsClient adsClient = new TcAdsClient();
-            adsClient.Connect(netId, port);
+            try
+            {
+                adsClient.Connect(netId, port);
 
-            byte[] rdbuffer = new byte[rdLength];
-            adsClient.ReadWrite(indexGroup, indexOffset, new AdsStream(rdbuffer), new AdsStream(wrbuffer));
+                byte[] rdbuffer = new byte[rdLength];
+                adsClient.ReadWrite(indexGroup, indexOffset, new AdsStream(rdbuffer), new AdsStream(wrbuffer));
 
-            adsClient.Dispose();
-
-            return rdbuffer;
+                return rdbuffer;
+            }
+            finally
+            {
+                adsClient.Dispose();
+            }
         }
 
         public byte[] ReadWrite(string netId, int port, long indexGroup, long indexOffset, int rdLength, byte[] wrbuffer)
@@ -517,14 +553,19 @@ namespace TwinCAT.Ads.Wcf
             }
 
             TcAdsClient adsClient = new TcAdsClient();
-            adsClient.Connect(netId, port);
+            try
+            {
+                adsClient.Connect(netId, port);
 
-            byte[] rdbuffer = new byte[rdLength];
-            adsClient.ReadWrite(indexGroup, indexOffset, new AdsStream(rdbuffer), new AdsStream(wrbuffer));
+                byte[] rdbuffer = new byte[rdLength];
+                adsClient.ReadWrite(indexGroup, indexOffset, new AdsStream(rdbuffer), new AdsStream(wrbuffer));
 
-            adsClient.Dispose();
-
-            return rdbuffer;
+                return rdbuffer;
+            }
+            finally
+            {
+                adsClient.Dispose();
+            }
         }
 
         public byte[] ReadWrite(string netId, int port, int indexGroup, int indexOffset, int rdLength, byte[] wrbuffer, int wrOffset, int wrLength)
@@ -542,14 +583,19 @@ namespace TwinCAT.Ads.Wcf
             }
 
             TcAdsClient adsClient = new TcAdsClient();
-            adsClient.Connect(netId, port);
+            try
+            {
+                adsClient.Connect(netId, port);
 
-            byte[] rdbuffer = new byte[rdLength];
-            adsClient.ReadWrite(indexGroup, indexOffset, new AdsStream(rdbuffer), 0, rdLength, new AdsStream(wrbuffer), wrOffset, wrLength);
+                byte[] rdbuffer = new byte[rdLength];
+                adsClient.ReadWrite(indexGroup, indexOffset, new AdsStream(rdbuffer), 0, rdLength, new AdsStream(wrbuffer), wrOffset, wrLength);
 
-            adsClient.Dispose();
-
-            return rdbuffer;
+                return rdbuffer;
+            }
+            finally
+            {
+                adsClient.Dispose();
+            }
         }
 
         public byte[] ReadWrite(string netId, int port, long indexGroup, long indexOffset, int rdLength, byte[] wrbuffer, int wrOffset, int wrLength)
@@ -567,14 +613,19 @@ namespace TwinCAT.Ads.Wcf
             }
 
             TcAdsClient adsClient = new TcAdsClient();
-            adsClient.Connect(netId, port);
+            try
+            {
+                adsClient.Connect(netId, port);
 
-            byte[] rdbuffer = new byte[rdLength];
-            adsClient.ReadWrite(indexGroup, indexOffset, new AdsStream(rdbuffer), 0, rdLength, new AdsStream(wrbuffer), wrOffset, wrLength);
+                byte[] rdbuffer = new byte[rdLength];
+                adsClient.ReadWrite(indexGroup, indexOffset, new AdsStream(rdbuffer), 0, rdLength, new AdsStream(wrbuffer), wrOffset, wrLength);
 
-            adsClient.Dispose();
-
-            return rdbuffer;
+                return rdbuffer;
+            }
+            finally
+            {
+                adsClient.Dispose();
+            }
         }
 
 		public void Write(string netId, int port, string variableName, byte[] buffer)
@@ -596,12 +647,24 @@ namespace TwinCAT.Ads.Wcf
             // but the clientside of the connection is not really connection oriented.
             // So we use a instance of TcAdsClient for each service call.
             TcAdsClient adsClient = new TcAdsClient();
-            adsClient.Connect(netId, port);
+            try
+            {
+                adsClient.Connect(netId, port);
 
-			int variableHandle = adsClient.CreateVariableHandle(variableName);
-            adsClient.Write(variableHandle, new AdsStream(buffer));
-			adsClient.DeleteVariableHandle(variableHandle);
-            adsClient.Dispose();
+                int variableHandle = adsClient.CreateVariableHandle(variableName);
+                try
+                {
+                    adsClient.Write(variableHandle, new AdsStream(buffer));
+                }
+                finally
+                {
+                    adsClient.DeleteVariableHandle(variableHandle);
+                }
+            }
+            finally
+            {
+                adsClient.Dispose();
+            }
         }
 
         public void Write(string netId, int port, int indexGroup, int indexOffset, byte[] buffer)
@@ -613,11 +676,16 @@ namespace TwinCAT.Ads.Wcf
             }
 
             TcAdsClient adsClient = new TcAdsClient();
-            adsClient.Connect(netId, port);
+            try
+            {
+                adsClient.Connect(netId, port);
 
-            adsClient.Write(indexGroup, indexOffset, new AdsStream(buffer));
-
-            adsClient.Dispose();
+                adsClient.Write(indexGroup, indexOffset, new AdsStream(buffer));
+            }
+            finally
+            {
+                adsClient.Dispose();
+            }
         }
 
         public void Write(string netId, int port, long indexGroup, long indexOffset, byte[] buffer)
@@ -629,11 +697,16 @@ namespace TwinCAT.Ads.Wcf
             }
 
             TcAdsClient adsClient = new TcAdsClient();
-            adsClient.Connect(netId, port);
+            try
+            {
+                adsClient.Connect(netId, port);
 
-            adsClient.Write(indexGroup, indexOffset, new AdsStream(buffer));
-
-            adsClient.Dispose();
+                adsClient.Write(indexGroup, indexOffset, new AdsStream(buffer));
+            }
+            finally
+            {
+                adsClient.Dispose();
+            }
         }
 
 		public void Write(string netId, int port, string variableName, byte[] buffer, int offset, int length)
@@ -651,13 +724,24 @@ namespace TwinCAT.Ads.Wcf
             }
 
             TcAdsClient adsClient = new TcAdsClient();
-            adsClient.Connect(netId, port);
+            try
+            {
+                adsClient.Connect(netId, port);
 
-			int variableHandle = adsClient.CreateVariableHandle(variableName);
-            adsClient.Write(variableHandle, new AdsStream(buffer), offset, length);
-			adsClient.DeleteVariableHandle(variableHandle);
-
-            adsClient.Dispose();
+                int variableHandle = adsClient.CreateVariableHandle(variableName);
+                try
+                {
+                    adsClient.Write(variableHandle, new AdsStream(buffer), offset, length);
+                }
+                finally
+                {
+                    adsClient.DeleteVariableHandle(variableHandle);
+                }
+            }
+            finally
+            {
+                adsClient.Dispose();
+            }
         }
 
         public void Write(string netId, int port, int indexGroup, int indexOffset, byte[] buffer, int offset, int length)
@@ -669,11 +753,16 @@ namespace TwinCAT.Ads.Wcf
             }
 
             TcAdsClient adsClient = new TcAdsClient();
-            adsClient.Connect(netId, port);
+            try
+            {
+                adsClient.Connect(netId, port);
 
-            adsClient.Write(indexGroup, indexOffset, new AdsStream(buffer), offset, length);
-
-            adsClient.Dispose();
+                adsClient.Write(indexGroup, indexOffset, new AdsStream(buffer), offset, length);
+            }
+            finally
+            {
+                adsClient.Dispose();
+            }
         }
 
         public void Write(string netId, int port, long indexGroup, long indexOffset, byte[] buffer, int offset, int length)
@@ -685,45 +774,65 @@ namespace TwinCAT.Ads.Wcf
             }
 
             TcAdsClient adsClient = new TcAdsClient();
-            adsClient.Connect(netId, port);
+            try
+            {
+                adsClient.Connect(netId, port);
 
-            adsClient.Write(indexGroup, indexOffset, new AdsStream(buffer), offset, length);
-
-            adsClient.Dispose();
+                adsClient.Write(indexGroup, indexOffset, new AdsStream(buffer), offset, length);
+            }
+            finally
+            {
+                adsClient.Dispose();
+            }
         }
 
         public void Write(string netId, int port, int indexGroup, int indexOffset)
         {
             TcAdsClient adsClient = new TcAdsClient();
-            adsClient.Connect(netId, port);
+            try
+            {
+                adsClient.Connect(netId, port);
 
-            adsClient.Write(indexGroup, indexOffset);
-
-            adsClient.Dispose();
+                adsClient.Write(indexGroup, indexOffset);
+            }
+            finally
+            {
+                adsClient.Dispose();
+            }
         }
 
         public void Write(string netId, int port, long indexGroup, long indexOffset)
         {
             TcAdsClient adsClient = new TcAdsClient();
-            adsClient.Connect(netId, port);
+            try
+            {
+                adsClient.Connect(netId, port);
 
-            adsClient.Write(indexGroup, indexOffset);
-
-            adsClient.Dispose();
+                adsClient.Write(indexGroup, indexOffset);
+            }
+            finally
+            {
+                adsClient.Dispose();
+            }
         }
 
         public void WriteControl(string netId, int port, StateInfo stateInfo)
         {
             TcAdsClient adsClient = new TcAdsClient();
-            adsClient.Connect(netId, port);
+            try
+            {
+                adsClient.Connect(netId, port);
 
-            TwinCAT.Ads.StateInfo tcAdsStateInfo = new TwinCAT.Ads.StateInfo();
-            tcAdsStateInfo.AdsState = stateInfo.AdsState;
-            tcAdsStateInfo.DeviceState = stateInfo.DeviceState;
+                TwinCAT.Ads.StateInfo tcAdsStateInfo = new TwinCAT.Ads.StateInfo();
+                tcAdsStateInfo.AdsState = stateInfo.AdsState;
+                tcAdsStateInfo.DeviceState = stateInfo.DeviceState;
 
-            adsClient.WriteControl(tcAdsStateInfo);
-
-            adsClient.Dispose();
+                adsClient.WriteControl(tcAdsStateInfo);
+            }
+            finally
+            {
+                adsClient.Dispose();
+            }
         }
 
         public void WriteControl(string netId, int port, StateInfo stateInfo, byte[] buffer, int offset, int length)
@@ -735,15 +844,20 @@ namespace TwinCAT.Ads.Wcf
             }
 
             TcAdsClient adsClient = new TcAdsClient();
-            adsClient.Connect(netId, port);
+            try
+            {
+                adsClient.Connect(netId, port);
 
-            TwinCAT.Ads.StateInfo tcAdsStateInfo = new TwinCAT.Ads.StateInfo();
-            tcAdsStateInfo.AdsState = stateInfo.AdsState;
-            tcAdsStateInfo.DeviceState = stateInfo.DeviceState;
+                TwinCAT.Ads.StateInfo tcAdsStateInfo = new TwinCAT.Ads.StateInfo();
+                tcAdsStateInfo.AdsState = stateInfo.AdsState;
+                tcAdsStateInfo.DeviceState = stateInfo.DeviceState;
 
-            adsClient.WriteControl(tcAdsStateInfo, new AdsStream(buffer), offset, length);
-
-            adsClient.Dispose();
+                adsClient.WriteControl(tcAdsStateInfo, new AdsStream(buffer), offset, length);
+            }
+            finally
+            {
+                adsClient.Dispose();
+            }
         }
 
 
@@ -923,7 +1037,7 @@ namespace TwinCAT.Ads.Wcf
             }
             else if (error.GetType() == typeof(AdsException))
             {
-                FaultException<AdsErrorFault> genericAdsError = new FaultException<AdsErrorFault>(new AdsErrorFault(error.Message),  error.Message, new FaultCode("AdsErrorErrorFault"));
+                FaultException<AdsErrorFault> genericAdsError = new FaultException<AdsErrorFault>(new AdsErrorFault(error.Message),  error.Message, new FaultCode("AdsErrorFault"));
 
                 MessageFault messageFault = genericAdsError.CreateMessageFault();
                 fault = Message.CreateMessage(version, messageFault, genericAdsError.Action);

@@ -91,16 +91,21 @@ namespace TwinCAT.Ads.Wcf.Tests
             write(new byte[] { 1, 2 });
 
             duplex.SubscribeAdsNotificationEvent(LocalNetId, 904);
-            int handle = form == "name" ? duplex.AddDeviceNotification(LocalNetId, 904, "MAIN.watched", 2, AdsTransMode.OnChange, 0, 0, "user data")
+            Func<int> add = () => form == "name" ? duplex.AddDeviceNotification(LocalNetId, 904, "MAIN.watched", 2, AdsTransMode.OnChange, 0, 0, "user data")
                 : form == "int" ? duplex.AddDeviceNotification(LocalNetId, 904, 0x4020, 8, 2, AdsTransMode.OnChange, 0, 0, "user data")
                 : duplex.AddDeviceNotification(LocalNetId, 904, 0x4020L, 8L, 2, AdsTransMode.OnChange, 0, 0, "user data");
+            int handle = add();
             AssertNotification(callbacks.Next("AdsNotification"), new byte[] { 1, 2 }, handle);
 
             write(new byte[] { 3, 4 });
             AssertNotification(callbacks.Next("AdsNotification"), new byte[] { 3, 4 }, handle);
 
+            // Deleting one notification leaves the others of the session's client for that device.
+            int other = add();
+            AssertNotification(callbacks.Next("AdsNotification"), new byte[] { 3, 4 }, other);
             duplex.DeleteDeviceNotification(LocalNetId, 904, handle);
             write(new byte[] { 5, 6 });
+            AssertNotification(callbacks.Next("AdsNotification"), new byte[] { 5, 6 }, other);
             Assert.Null(callbacks.Next("AdsNotification", 1));
         }
 
