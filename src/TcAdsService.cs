@@ -497,7 +497,7 @@ namespace TwinCAT.Ads.Wcf
 
                 StateInfo stateInfo = new StateInfo();
                 TwinCAT.Ads.StateInfo tcAdsState = adsClient.ReadState();
-                stateInfo.AdsState = (AdsState)(int)tcAdsState.AdsState;
+                stateInfo.AdsState = tcAdsState.AdsState;
                 stateInfo.DeviceState = tcAdsState.DeviceState;
 
                 return stateInfo;
