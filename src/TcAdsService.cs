@@ -470,17 +470,17 @@ namespace TwinCAT.Ads.Wcf
             {
                 adsClient.Connect(netId, port);
 
-                DeviceInfo deviceName = new DeviceInfo();
-                TwinCAT.Ads.DeviceInfo deviceInfo = adsClient.ReadDeviceInfo();
+                DeviceInfo deviceInfo = new DeviceInfo();
+                TwinCAT.Ads.DeviceInfo tcAdsDeviceInfo = adsClient.ReadDeviceInfo();
                 AdsVersion tcAdsVersion = new AdsVersion();
-                tcAdsVersion.Build = deviceInfo.Version.Build;
-                tcAdsVersion.Revision = deviceInfo.Version.Revision;
-                tcAdsVersion.Version = deviceInfo.Version.Version;
+                tcAdsVersion.Build = tcAdsDeviceInfo.Version.Build;
+                tcAdsVersion.Revision = tcAdsDeviceInfo.Version.Revision;
+                tcAdsVersion.Version = tcAdsDeviceInfo.Version.Version;
 
-                deviceName.Name = deviceInfo.Name;
-                deviceName.Version = tcAdsVersion;
+                deviceInfo.Name = tcAdsDeviceInfo.Name;
+                deviceInfo.Version = tcAdsVersion;
 
-                return deviceName;
+                return deviceInfo;
             }
             finally
             {
