@@ -339,12 +339,11 @@ namespace TwinCAT.Ads.Wcf
         {
             Int32 timeOut = 0;
             TcAdsClient adsClient = null;
-            string errorReason;
             lock (adsClientCache)
             {
                 if (!TryGetAdsNotificationClient(netId, port, out adsClient))
                 {
-                    errorReason = "No connected TcAdsClient for AdsNotification handling was found!";
+                    string errorReason = "No connected TcAdsClient for AdsNotification handling was found!";
                     throw new FaultException<AdsNotificationClientNotFoundErrorFault>(new AdsNotificationClientNotFoundErrorFault(errorReason), errorReason, new FaultCode("AdsNotificationClientNotFoundErrorFault"));
                 }
 
@@ -363,13 +362,12 @@ namespace TwinCAT.Ads.Wcf
             }
 
             TcAdsClient adsClient = null;
-            string errorReason2;
             lock (adsClientCache)
             {
                 if (!TryGetAdsNotificationClient(netId, port, out adsClient))
                 {
-                    errorReason2 = "No connected TcAdsClient for AdsNotification handling was found!";
-                    throw new FaultException<AdsNotificationClientNotFoundErrorFault>(new AdsNotificationClientNotFoundErrorFault(errorReason2), errorReason2, new FaultCode("AdsNotificationClientNotFoundErrorFault"));
+                    string errorReason = "No connected TcAdsClient for AdsNotification handling was found!";
+                    throw new FaultException<AdsNotificationClientNotFoundErrorFault>(new AdsNotificationClientNotFoundErrorFault(errorReason), errorReason, new FaultCode("AdsNotificationClientNotFoundErrorFault"));
                 }
 
                 adsClient.Timeout = value;
